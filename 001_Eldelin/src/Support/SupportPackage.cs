@@ -88,8 +88,6 @@ namespace Eldelin.Support
                 string tf = null;
                 try
                 {
-                    // On failure this returns null rather than throwing, so a null path can be
-                    // added to the list.
                     tf = _SnapshotToTempDir(targetdir , temporaryFiles, f);
                 }
                 catch (Exception e)
@@ -377,20 +375,12 @@ namespace Eldelin.Support
         /// </summary>
         string _SnapshotToTempDir(string tmpdir, List<string> tmpfiles, string path)
         {
-            try
-            {
-                var tempfile = Path.Combine(tmpdir, Path.GetFileName(path));
-                using (var infile = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var outfile = new FileStream(tempfile, FileMode.Create))
-                    Utils.CopyStream(infile, outfile);
-                tmpfiles.Add(tempfile);
-                return tempfile;
-            }
-            catch (Exception e)
-            {
-                Debug.WriteError("while snapshotting file, {0}, for support pkg: {1}", path, e);
-                return null;
-            }
+            var tempfile = Path.Combine(tmpdir, Path.GetFileName(path));
+            using (var infile = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var outfile = new FileStream(tempfile, FileMode.Create))
+                Utils.CopyStream(infile, outfile);
+            tmpfiles.Add(tempfile);
+            return tempfile;
         }
 
         /// <summary>

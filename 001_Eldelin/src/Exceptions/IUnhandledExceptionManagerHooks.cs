@@ -1,0 +1,11 @@
+using System;
+
+namespace Eldelin.Exceptions
+{
+    public interface IUnhandledExceptionManagerHooks
+    {
+        void AddHandlerHook(Callback<Exception> handler);
+
+        byte[] TakeScreenshot();
+    }
+}

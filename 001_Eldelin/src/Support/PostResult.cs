@@ -1,0 +1,10 @@
+namespace Eldelin.Support
+{
+    public enum PostResult
+    {
+        Success,
+        NotFound,
+        BadRequest,
+        UnknownError,
+    }
+}
