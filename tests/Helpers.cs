@@ -145,10 +145,13 @@ namespace RAATServer.Tests
         }
 
         /// <summary>
-        /// Ends the program with SIGTERM, which exits with code 1.
+        /// Ends the program with SIGTERM, which exits with code 1 once the program's signal thread
+        /// has started; it starts just before the manager runs.
         /// </summary>
         public void Stop()
         {
+            WaitFor("running RAAT__manager");
+            Thread.Sleep(500);
             Signal(Mono.Unix.Native.Signum.SIGTERM);
             Assert.Equal(1, WaitForExit(5000));
         }
