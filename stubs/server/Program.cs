@@ -74,22 +74,18 @@ namespace StandInServer
                 var addr = req.RemoteEndPoint.Address.ToString();
                 var text = new StreamReader(req.InputStream).ReadToEnd().Replace("__LOCALADDR__", addr).Replace("__ADDR__", addr);
                 var node = JsonNode.Parse(text);
-                lock (_devices)
-                {
-                    if (path == "/discovery/device")
-                        _devices[(string)node["id"]] = node;
-                    else
-                        _services[(string)node["deviceId"] + " " + (string)node["type"]] = node;
-                }
+                if (path == "/discovery/device")
+                    _devices[(string)node["id"]] = node;
+                else
+                    _services[(string)node["deviceId"] + " " + (string)node["type"]] = node;
                 return 200;
             }
             if (req.HttpMethod == "GET" && path == "/discovery")
             {
-                lock (_devices)
-                    answer = new JsonObject {
-                        ["devices"] = new JsonArray(_devices.Values.Select(n => n.DeepClone()).ToArray()),
-                        ["services"] = new JsonArray(_services.Values.Select(n => n.DeepClone()).ToArray()),
-                    }.ToJsonString();
+                answer = new JsonObject {
+                    ["devices"] = new JsonArray(_devices.Values.Select(n => n.DeepClone()).ToArray()),
+                    ["services"] = new JsonArray(_services.Values.Select(n => n.DeepClone()).ToArray()),
+                }.ToJsonString();
                 return 200;
             }
             if (req.HttpMethod == "POST" && path == "/support")
