@@ -68,12 +68,14 @@ namespace RAATServer.Tests
             var data = Base.Utils.GetLocalApplicationDataDirectory();
             var raat = Path.Combine(Path.GetDirectoryName(data), "RAATServer");
             Directory.CreateDirectory(Path.Combine(data, "Settings"));
-            Directory.CreateDirectory(Path.Combine(data, "Database", "Registry", "sub"));
+            Directory.CreateDirectory(Path.Combine(data, "Database", "Registry", "a"));
+            Directory.CreateDirectory(Path.Combine(data, "Database", "Registry", "b"));
             Directory.CreateDirectory(Path.Combine(raat, "Settings"));
             Directory.CreateDirectory(Path.Combine(raat, "Logs"));
             File.WriteAllText(Path.Combine(data, "Settings", "volume"), "7");
             File.CreateSymbolicLink(Path.Combine(data, "Settings", "broken"), "/nonexistent/file");
-            File.WriteAllText(Path.Combine(data, "Database", "Registry", "sub", "reg.db"), "reg");
+            File.WriteAllText(Path.Combine(data, "Database", "Registry", "a", "reg.db"), "a");
+            File.WriteAllText(Path.Combine(data, "Database", "Registry", "b", "reg.db"), "b");
             File.WriteAllText(Path.Combine(raat, "Settings", "unique_id"), "id");
             File.WriteAllText(Path.Combine(raat, "Logs", "RAATServer_log.txt"), "raat log");
             Debug.WriteInfo("a line for the log");
@@ -88,7 +90,8 @@ namespace RAATServer.Tests
                 Assert.Contains("a line for the log", Encoding.UTF8.GetString(entries[top + "Logs/Tests_log.txt"]));
                 Assert.Equal("7", Encoding.UTF8.GetString(entries[top + "Settings/volume"]));
                 Assert.False(entries.ContainsKey(top + "Settings/broken"));
-                Assert.Equal("reg", Encoding.UTF8.GetString(entries[top + "Registry/reg.db"]));
+                Assert.Equal("a", Encoding.UTF8.GetString(entries[top + "Registry/a/reg.db"]));
+                Assert.Equal("b", Encoding.UTF8.GetString(entries[top + "Registry/b/reg.db"]));
                 Assert.Equal("id", Encoding.UTF8.GetString(entries[top + "RAATServer/Settings/unique_id"]));
                 Assert.Equal("raat log", Encoding.UTF8.GetString(entries[top + "RAATServer/Logs/RAATServer_log.txt"]));
                 Assert.Equal("device log", Encoding.UTF8.GetString(entries[top + "RoonReady/Acme_X DAC_1 u1.txt"]));
@@ -102,7 +105,7 @@ namespace RAATServer.Tests
         }
 
         [Fact]
-        public void UploadSendsEachArchiveWholeAndRemovesThem()
+        public void UploadSendsEachArchiveWholeAndRemovesTheTemporaryOnes()
         {
             var crashlog = Path.Combine(Helpers.TempDir(), "native.log");
             File.WriteAllText(crashlog, "native crash");
@@ -110,6 +113,7 @@ namespace RAATServer.Tests
             var crashdir = Helpers.TempDir();
             var managed = ManagedCrash.LogCrash(crashdir, Thrown("upload"));
             var managedbytes = File.ReadAllBytes(managed.WriteTarGzip());
+            File.WriteAllBytes(Path.Combine(Base.Utils.GetTempPath(), "kartpostable.tgz"), Encoding.UTF8.GetBytes(new string('x', 4096)));
 
             using (var peer = new Peer())
             {
@@ -119,17 +123,21 @@ namespace RAATServer.Tests
 
                 var native = Directory.GetFiles(peer.Uploads, "nativecrash_*.tgz").Single();
                 Assert.Equal("native crash", Encoding.UTF8.GetString(Helpers.ReadTgz(native)["native.log"]));
-                using (var kart = new GZipInputStream(File.OpenRead(Path.Combine(peer.Uploads, "kartpostable.tgz"))))
+                var kartpath = Path.Combine(peer.Uploads, "kartpostable.tgz");
+                using (var kart = new GZipInputStream(File.OpenRead(kartpath)))
                     Assert.Equal("kart snapshot", new StreamReader(kart).ReadToEnd());
+                // The gzip trailer, which ends the file, holds the data's length.
+                var kartbytes = File.ReadAllBytes(kartpath);
+                Assert.Equal(snapshot.Data.Length, BitConverter.ToInt32(kartbytes, kartbytes.Length - 4));
                 Assert.Equal(managedbytes, File.ReadAllBytes(Path.Combine(peer.Uploads, Path.GetFileName(managed.WriteTarGzip()))));
 
                 Assert.Equal(PostResult.NotFound, LogPoster.Post(peer.Url + "/nothing", new KartPostable(snapshot)));
             }
-            Assert.Equal(PostResult.UnknownError, LogPoster.Post("http://127.0.0.1:" + Helpers.FreePort() + "/support", new KartPostable(snapshot)));
+            Assert.Equal(PostResult.UnknownError, LogPoster.Post("http://127.0.0.1:" + Helpers.FreePort() + "/support", new LogPoster.Postable[] { new KartPostable(snapshot), managed }));
 
             Assert.Empty(Directory.GetFiles(Base.Utils.GetTempPath(), "nativecrash_*.tgz"));
             Assert.False(File.Exists(Path.Combine(Base.Utils.GetTempPath(), "kartpostable.tgz")));
-            Assert.Empty(ManagedCrash.LoadCrashes(crashdir));
+            Assert.Single(ManagedCrash.LoadCrashes(crashdir));
         }
     }
 }

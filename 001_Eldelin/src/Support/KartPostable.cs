@@ -22,9 +22,8 @@ namespace Eldelin.Support
             var tarballpath = Path.Combine(Base.Utils.GetTempPath(),
                 GetType().Name.ToLower() + ".tgz");
 
-            // OpenWrite does not truncate; a shorter snapshot leaves old trailing bytes from a
-            // previous run.
-            using (var fs = File.OpenWrite(tarballpath))
+            // Create truncates, so no trailing bytes of a previous run's longer archive remain.
+            using (var fs = File.Create(tarballpath))
             using (var gzipstream = new GZipOutputStream(fs))
             {
                 //NOTE: used to wrap gzip stream with tarball here but we're skipping that since we are only ever sending one file

@@ -26,8 +26,14 @@ namespace Eldelin.Support
         {
             // generate tars
             var tarlist = new List<string>();
+            var templist = new List<string>();
             foreach (var p in postables)
+            {
                 tarlist.Add(p.WriteTarGzip());
+                // A stored crash is not temporary; it stays until its owner calls DeleteFiles.
+                if (!(p is ManagedCrash))
+                    templist.Add(tarlist[tarlist.Count - 1]);
+            }
 
             var boundary = "_=" + DateTime.Now.Ticks.ToString("x");
             long postsize = 0;
@@ -116,6 +122,7 @@ namespace Eldelin.Support
                 if (e.Response != null && e.Response is HttpWebResponse)
                 {
                     var http_res = (e.Response as HttpWebResponse).StatusCode;
+                    e.Response.Close();
                     if (http_res == HttpStatusCode.NotFound)
                         return PostResult.NotFound;
                     else if (http_res == HttpStatusCode.BadRequest)
@@ -133,7 +140,7 @@ namespace Eldelin.Support
             finally
             {
                 // don't need the temporary files any more
-                foreach (var tarname in tarlist)
+                foreach (var tarname in templist)
                 {
                     try
                     {

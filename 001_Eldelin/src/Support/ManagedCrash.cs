@@ -162,7 +162,10 @@ namespace Eldelin.Support
 
             // move to the crashes folder
             if (File.Exists(realtarball))
+            {
+                File.Delete(pretarball);
                 return null;
+            }
             try
             {
                 File.Move(pretarball, realtarball);
@@ -170,7 +173,8 @@ namespace Eldelin.Support
             catch (IOException)
             {
                 // A move that loses the race to an existing file returns null; the temp tarball is
-                // left behind.
+                // removed.
+                File.Delete(pretarball);
                 return null;
             }
 
@@ -191,8 +195,8 @@ namespace Eldelin.Support
         }
 
         /// <summary>
-        /// Removes the stored archive; LogPoster also deletes the path it got from WriteTarGzip,
-        /// which here is the same file.
+        /// Removes the stored archive; LogPoster leaves it in place, so it is kept until this is
+        /// called.
         /// </summary>
         public void DeleteFiles()
         {

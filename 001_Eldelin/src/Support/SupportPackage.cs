@@ -101,15 +101,17 @@ namespace Eldelin.Support
 
             // application registry
             var regfiles = new List<string>();
-            foreach (var f in Base.Utils.IterateFilesRecursively(
-                Path.Combine(Base.Utils.GetLocalApplicationDataDirectory(), "Database", "Registry")))
+            var regdir = Path.Combine(Base.Utils.GetLocalApplicationDataDirectory(), "Database", "Registry");
+            foreach (var f in Base.Utils.IterateFilesRecursively(regdir))
             {
                 string tf = null;
                 try
                 {
-                    // Registry files are flattened into targetdir by file name, so files with the
-                    // same name in different subfolders overwrite each other.
-                    tf = _SnapshotToTempDir(targetdir, temporaryFiles, f);
+                    // Registry files keep their subfolders below targetdir, so files with the same
+                    // name in different subfolders don't overwrite each other.
+                    var subdir = Path.Combine(targetdir, Path.GetDirectoryName(Path.GetRelativePath(regdir, f)));
+                    Directory.CreateDirectory(subdir);
+                    tf = _SnapshotToTempDir(subdir, temporaryFiles, f);
                 }
                 catch (Exception e)
                 {
@@ -192,11 +194,10 @@ namespace Eldelin.Support
                     // The collection dump goes to the shared temp path under a fixed name, not
                     // into targetdir.
                     var cpath = Path.Combine(Base.Utils.GetTempPath(), "collection.fse");
-                    cfile = cpath;
-                    using (var fs = File.OpenWrite(cpath))
+                    using (var fs = File.Create(cpath))
                         Messaging.FSEMessageHelper.EncodeBinaryMessageToStream(_collection, fs);
-                    // Added only after a successful write; the catch leaves cfile set, so a
-                    // partial file may still be packed.
+                    // Set only after a successful write, so a failed dump is not packed.
+                    cfile = cpath;
                     temporaryFiles.Add(cpath);
                 }
                 catch (Exception e)
@@ -217,7 +218,7 @@ namespace Eldelin.Support
             var sysinfofile = Path.Combine(Base.Utils.GetTempPath(), "system_info.txt");
             File.WriteAllText(sysinfofile, sysinfodesc ?? "");
 
-            using (var fs = File.OpenWrite(tarballpath))
+            using (var fs = File.Create(tarballpath))
             using (var gzipStream = new GZipOutputStream(fs))
             using (var tarArchive = TarArchive.CreateOutputTarArchive(gzipStream))
             {
@@ -337,9 +338,8 @@ namespace Eldelin.Support
                     }
                     try
                     {
-                        // Directory.Delete without recursion only succeeds when all snapshot files
-                        // were removed first.
-                        Directory.Delete(targetdir);
+                        // Recursive, since registry and device log snapshots sit in subfolders.
+                        Directory.Delete(targetdir, true);
                     }
                     catch { }
                 }
