@@ -29,10 +29,11 @@ namespace Eldelin.Support
             var templist = new List<string>();
             foreach (var p in postables)
             {
-                tarlist.Add(p.WriteTarGzip());
+                var tarname = p.WriteTarGzip();
+                tarlist.Add(tarname);
                 // A stored crash is not temporary; it stays until its owner calls DeleteFiles.
                 if (!(p is ManagedCrash))
-                    templist.Add(tarlist[tarlist.Count - 1]);
+                    templist.Add(tarname);
             }
 
             var boundary = "_=" + DateTime.Now.Ticks.ToString("x");
