@@ -73,8 +73,7 @@ namespace Eldelin {
         }
 
         public static string RC__status_to_string(RC__Status status) {
-            IntPtr ptr = RC__status_to_string_(status);
-            return GetUTF8CString(ptr);
+            return GetUTF8CString(RC__status_to_string_(status));
         }
     }
 

@@ -62,10 +62,9 @@ namespace Eldelin.Support
             var tempdir = Path.GetTempPath();
 #pragma warning restore
 
-            var guid = Guid.NewGuid();
             // A fresh folder per call holds all snapshots so names from different sources do not
             // clash with other runs.
-            var targetdir = Path.Combine(tempdir, guid.ToString("N"));
+            var targetdir = Path.Combine(tempdir, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(targetdir);
 
             // application logs
@@ -179,8 +178,7 @@ namespace Eldelin.Support
                 var filepath = Path.Combine(roartlogdir, filename);
                 temporaryFiles.Add(filepath);
 
-                var fi = new FileInfo(filepath);
-                using (var sw = fi.CreateText())
+                using (var sw = new FileInfo(filepath).CreateText())
                     sw.Write(log.Log);
 
                 roArtLogFiles.Add(filepath);
@@ -307,9 +305,9 @@ namespace Eldelin.Support
                         {
                         }
                     }
-                    var tarEntry1 = TarEntry.CreateEntryFromFile(sysinfofile);
-                    tarEntry1.Name = _TarDirCombine(basename, Path.GetFileName(sysinfofile));
-                    tarArchive.WriteEntry(tarEntry1, false);
+                    var sysinfoEntry = TarEntry.CreateEntryFromFile(sysinfofile);
+                    sysinfoEntry.Name = _TarDirCombine(basename, Path.GetFileName(sysinfofile));
+                    tarArchive.WriteEntry(sysinfoEntry, false);
 
                     try
                     {
