@@ -19,7 +19,10 @@ namespace Eldelin
             var signal = new UnixSignal(Signum.SIGCONT);
             new Thread(() => {
                 while (true) {
-                    signal.WaitOne();
+                    // WaitOne sees only signals that arrive while it waits, so one that came
+                    // before is taken from IsSet.
+                    if (!signal.IsSet)
+                        signal.WaitOne();
                     signal.Reset();
                     var handler = DidWake;
                     if (handler != null)
